@@ -60,7 +60,6 @@ namespace LanroLioInstaller.Tests
                 WorkingDirectory = Cwd,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
-                RedirectStandardError = true,
             };
             foreach (var arg in new[] { "-qec", $"trap '' HUP; exec dotnet '{App}/Installer.dll'", "/dev/null" })
                 psi.ArgumentList.Add(arg);
