@@ -1686,12 +1686,12 @@ namespace LanroLioInstaller
         {
             try
             {
-                // cmd /c parses the stored string as a full command line, so its quotes and
-                // switches are kept.
+                // /s /c with the stored string in quotes: cmd strips only those outer quotes, so
+                // the string's own quotes and switches are kept.
                 var proc = Process.Start(new ProcessStartInfo
                 {
                     FileName = "cmd.exe",
-                    Arguments = $"/c {command}",
+                    Arguments = $"/s /c \"{command}\"",
                     UseShellExecute = false,
                     CreateNoWindow = true,
                 });
