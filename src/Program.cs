@@ -16,27 +16,27 @@ namespace LanroLioInstaller
 
             try
             {
-                Step1_CloseExcel();
+                CloseExcel();
                 // Bitness must be known before the runtime check, which picks the x86 or x64
-                // runtime from it. The xllFile it sets is reused by steps 6 and 7.
-                string bitness = Step2_DetectExcelBitness(out string xllFile);
+                // runtime from it. The xllFile it sets is reused by steps 8 and 9.
+                string bitness = DetectExcelBitness(out string xllFile);
                 // Check .NET BEFORE touching the existing install — so a missing
                 // runtime doesn't leave the user with no working add-in at all.
-                Step2b_CheckDotNetRuntime(bitness);
+                CheckDotNetRuntime(bitness);
                 // Old-version cleanup runs only once the runtime check has returned, because any
                 // runtime failure throws out of Main before this line.
-                Step1b_UninstallOldVsto();
-                string installDir = Step3_LocateSourceFiles(out string srcDir);
-                int dllCount = Step4_CopyFiles(srcDir, installDir);
-                // Step 4 writes the EXCELDNA_UPDATE_NOW trigger and step 5 deletes it, so the
+                UninstallOldVsto();
+                string installDir = LocateSourceFiles(out string srcDir);
+                int dllCount = CopyFiles(srcDir, installDir);
+                // Step 6 writes the EXCELDNA_UPDATE_NOW trigger and step 7 deletes it, so the
                 // trigger exists only between these two calls.
-                Step5_UnblockFiles(installDir);
-                // Verification throws before step 7, so a missing or still-blocked XLL is never
+                UnblockFiles(installDir);
+                // Verification throws before step 9, so a missing or still-blocked XLL is never
                 // written into Excel's registry.
-                Step6_Verify(installDir, xllFile);
-                // Of step 7's writes, only a failure on the Addins key aborts. Failures on the
+                VerifyInstallation(installDir, xllFile);
+                // Of step 9's writes, only a failure on the Addins key aborts. Failures on the
                 // OPEN slot and the Add-in Manager are logged as warnings.
-                Step7_RegisterInExcel(installDir, xllFile);
+                RegisterInExcel(installDir, xllFile);
                 PrintSuccess(xllFile, bitness, dllCount, installDir);
 
                 Console.Write("  Open Excel now? (Y/N): ");
@@ -87,7 +87,7 @@ namespace LanroLioInstaller
         // ============================================================
         //  STEP 1: Close Excel
         // ============================================================
-        static void Step1_CloseExcel()
+        static void CloseExcel()
         {
             Log("[1/9] Checking for running Excel...", ConsoleColor.White);
             // GetProcessesByName takes the name without ".exe". Excel is killed, not asked to
@@ -112,11 +112,10 @@ namespace LanroLioInstaller
         }
 
         // ============================================================
-        //  STEP 1b (before 2): Uninstall old VSTO version
+        //  STEP 4: Uninstall old VSTO version
         // ============================================================
-        static void Step1b_UninstallOldVsto()
+        static void UninstallOldVsto()
         {
-            // This runs fourth in Main, after the runtime check, which is why its tag is [4/9].
             Log("[4/9] Cleaning up old LanroLio VSTO leftovers...", ConsoleColor.White);
 
             // The flag only chooses the closing log message; nothing else reads it.
@@ -317,7 +316,7 @@ namespace LanroLioInstaller
             string slotPath = @"Software\Microsoft\Office\16.0\Excel\Options";
             try
             {
-                // Only the Office 16.0 Options key is read, the same key step 7 writes.
+                // Only the Office 16.0 Options key is read, the same key step 9 writes.
                 using var slotKey = Registry.CurrentUser.OpenSubKey(slotPath);
                 if (slotKey != null)
                 {
@@ -410,8 +409,8 @@ namespace LanroLioInstaller
                 proc?.WaitForExit(30000);
                 int exitCode = proc?.ExitCode ?? -1;
 
-                // Only 0 counts as success. The manual cleanup steps in Step1b run regardless of
-                // the result.
+                // Only 0 counts as success. The manual cleanup steps in UninstallOldVsto run
+                // regardless of the result.
                 if (exitCode == 0)
                 {
                     Log("       VSTOInstaller uninstall succeeded.", ConsoleColor.Green);
@@ -548,7 +547,7 @@ namespace LanroLioInstaller
 
                         // GetSubKeyNames returns a snapshot array, so deleting subkeys inside this
                         // loop doesn't disturb the enumeration. The DNA test looks only at the key
-                        // name, and the key written in step 7, "LanroLioDNA-AddIn", contains
+                        // name, and the key written in step 9, "LanroLioDNA-AddIn", contains
                         // both words, so it is kept.
                         foreach (string guid in addinsKey.GetSubKeyNames())
                         {
@@ -599,7 +598,7 @@ namespace LanroLioInstaller
         // ============================================================
         //  STEP 2: Detect Excel bitness
         // ============================================================
-        static string Step2_DetectExcelBitness(out string xllFile)
+        static string DetectExcelBitness(out string xllFile)
         {
             Log("[2/9] Detecting Excel version...", ConsoleColor.White);
 
@@ -656,13 +655,13 @@ namespace LanroLioInstaller
         }
 
         // ============================================================
-        //  STEP 2b: Check .NET — REQUIRED (not optional)
+        //  STEP 3: Check .NET — REQUIRED (not optional)
         //  The DNA add-in needs Microsoft.WindowsDesktop.App 8.x; without it
         //  the Excel add-in cannot load.
-        //  This must run BEFORE Step 1b (VSTO uninstall) so a runtime failure doesn't
+        //  This must run BEFORE step 4 (VSTO uninstall) so a runtime failure doesn't
         //  leave the user with no working add-in of any kind.
         // ============================================================
-        static void Step2b_CheckDotNetRuntime(string excelBitness)
+        static void CheckDotNetRuntime(string excelBitness)
         {
             Log("[3/9] Checking .NET 8 Desktop Runtime (REQUIRED — must succeed before touching existing install)...", ConsoleColor.White);
 
@@ -829,8 +828,7 @@ namespace LanroLioInstaller
         /// </summary>
         static InstallerException BuildDotNetFailureException(string arch, string reason, string runtimeLog)
         {
-            // These URLs repeat the ones in Step2b_CheckDotNetRuntime, so keep the two pairs in
-            // step.
+            // These URLs repeat the ones in CheckDotNetRuntime, so keep the two pairs in step.
             string url = arch == "x86"
                 ? "https://aka.ms/dotnet/8.0/windowsdesktop-runtime-win-x86.exe"
                 : "https://aka.ms/dotnet/8.0/windowsdesktop-runtime-win-x64.exe";
@@ -906,9 +904,9 @@ namespace LanroLioInstaller
         }
 
         // ============================================================
-        //  STEP 3: Find source files
+        //  STEP 5: Find source files
         // ============================================================
-        static string Step3_LocateSourceFiles(out string srcDir)
+        static string LocateSourceFiles(out string srcDir)
         {
             Log("[5/9] Locating installation files...", ConsoleColor.White);
 
@@ -939,9 +937,9 @@ namespace LanroLioInstaller
         }
 
         // ============================================================
-        //  STEP 4: Copy files
+        //  STEP 6: Copy files
         // ============================================================
-        static int Step4_CopyFiles(string srcDir, string installDir)
+        static int CopyFiles(string srcDir, string installDir)
         {
             Log("[6/9] Installing files...", ConsoleColor.White);
 
@@ -1078,12 +1076,12 @@ namespace LanroLioInstaller
         }
 
         // ============================================================
-        //  STEP 5: Unblock files
+        //  STEP 7: Unblock files
         // ============================================================
         /// Strip the Mark-of-the-Web Zone.Identifier ADS from every installed file AND
         /// every extracted Chrome-for-Testing file, so Windows doesn't block them from
         /// loading under Excel's process.
-        static void Step5_UnblockFiles(string installDir)
+        static void UnblockFiles(string installDir)
         {
             Log("[7/9] Removing Windows security blocks...", ConsoleColor.White);
 
@@ -1124,9 +1122,9 @@ namespace LanroLioInstaller
         }
 
         // ============================================================
-        //  STEP 6: Verify installation
+        //  STEP 8: Verify installation
         // ============================================================
-        static void Step6_Verify(string installDir, string xllFile)
+        static void VerifyInstallation(string installDir, string xllFile)
         {
             Log("[8/9] Verifying installation...", ConsoleColor.White);
 
@@ -1138,7 +1136,7 @@ namespace LanroLioInstaller
             if (!File.Exists(mainDll))
                 throw new InstallerException($"Missing main DNA DLL: {mainDll}");
 
-            // The Zone.Identifier stream can still exist if step 5's delete failed. In that case
+            // The Zone.Identifier stream can still exist if step 7's delete failed. In that case
             // the user is told to unblock the file by hand.
             if (IsFileBlocked(xllPath))
             {
@@ -1150,9 +1148,9 @@ namespace LanroLioInstaller
         }
 
         // ============================================================
-        //  STEP 7: Register in Excel
+        //  STEP 9: Register in Excel
         // ============================================================
-        static void Step7_RegisterInExcel(string installDir, string xllFile)
+        static void RegisterInExcel(string installDir, string xllFile)
         {
             Log("[9/9] Registering add-in in Excel...", ConsoleColor.White);
 
@@ -1535,7 +1533,7 @@ namespace LanroLioInstaller
         static void RemoveVstoOpenSlots()
         {
             // This matches only values containing "LanroLioVSTO", so an OPEN value pointing at
-            // the LanroLioDNA install folder is kept. It runs in step 4, before step 7, so any
+            // the LanroLioDNA install folder is kept. It runs in step 4, before step 9, so any
             // slots it frees can be reused there.
             string[] slots = { "OPEN", "OPEN1", "OPEN2", "OPEN3", "OPEN4", "OPEN5", "OPEN6", "OPEN7", "OPEN8", "OPEN9" };
             try
