@@ -279,10 +279,8 @@ namespace LanroLioInstaller
 
             foreach (string regPath in regPaths)
             {
-                foreach (var hiveInfo in new[] { (Registry.CurrentUser, "HKCU"), (Registry.LocalMachine, "HKLM") })
+                foreach (var (hive, hiveName) in new[] { (Registry.CurrentUser, "HKCU"), (Registry.LocalMachine, "HKLM") })
                 {
-                    RegistryKey hive = hiveInfo.Item1;
-                    string hiveName = hiveInfo.Item2;
                     try
                     {
                         using var addinsKey = hive.OpenSubKey(regPath);
@@ -332,10 +330,8 @@ namespace LanroLioInstaller
 
             // Dump Apps & Features entries
             string uninstallPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
-            foreach (var hiveInfo in new[] { (Registry.CurrentUser, "HKCU"), (Registry.LocalMachine, "HKLM") })
+            foreach (var (hive, hiveName) in new[] { (Registry.CurrentUser, "HKCU"), (Registry.LocalMachine, "HKLM") })
             {
-                RegistryKey hive = hiveInfo.Item1;
-                string hiveName = hiveInfo.Item2;
                 try
                 {
                     using var uninstallKey = hive.OpenSubKey(uninstallPath);
@@ -1181,7 +1177,7 @@ namespace LanroLioInstaller
                         // taken.
                         for (int i = 1; i <= 9; i++)
                         {
-                            string propName = ("OPEN" + i).ToString();
+                            string propName = "OPEN" + i;
                             if (openKey.GetValue(propName) == null)
                             {
                                 openKey.SetValue(propName, $"/R \"{xllPath}\"",
@@ -1564,13 +1560,11 @@ namespace LanroLioInstaller
         {
             bool removed = false;
             // HKLM is searched before HKCU.
-            foreach (var hive in new[] { (Registry.LocalMachine, "HKLM"), (Registry.CurrentUser, "HKCU") })
+            foreach (var (hive, hiveName) in new[] { (Registry.LocalMachine, "HKLM"), (Registry.CurrentUser, "HKCU") })
             {
-                RegistryKey baseKey = hive.Item1;
-                string hiveName = hive.Item2;
                 try
                 {
-                    using var uninstallKey = baseKey.OpenSubKey(
+                    using var uninstallKey = hive.OpenSubKey(
                         @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
                     if (uninstallKey == null) continue;
 
