@@ -131,7 +131,7 @@ namespace LanroLioInstaller
             removed |= UninstallVstoSetupApp();
 
             // 3. Remove VSTO add-in registry registrations
-            removed |= DisableVstoAddinRegistry();
+            removed |= RemoveVstoAddinRegistrations();
 
             // 4. Remove Apps & Features entries
             removed |= RemoveUninstallKeys(Registry.LocalMachine);
@@ -472,10 +472,10 @@ namespace LanroLioInstaller
                                 if (uninstallStr.IndexOf(".vsto", StringComparison.OrdinalIgnoreCase) > 0)
                                 {
                                     // Extract the .vsto path from the uninstall command
-                                    int vstoIdx = uninstallStr.IndexOf("/Uninstall", StringComparison.OrdinalIgnoreCase);
-                                    if (vstoIdx >= 0)
+                                    int uninstallIdx = uninstallStr.IndexOf("/Uninstall", StringComparison.OrdinalIgnoreCase);
+                                    if (uninstallIdx >= 0)
                                     {
-                                        string afterUninstall = uninstallStr.Substring(vstoIdx + "/Uninstall".Length).Trim();
+                                        string afterUninstall = uninstallStr.Substring(uninstallIdx + "/Uninstall".Length).Trim();
                                         // Remove quotes
                                         afterUninstall = afterUninstall.Trim('"', ' ');
                                         if (!string.IsNullOrEmpty(afterUninstall))
@@ -518,7 +518,7 @@ namespace LanroLioInstaller
         /// Removes VSTO add-in registry registrations: Excel add-in entries whose name,
         /// FriendlyName or Manifest refers to LanroLio (the DNA one is preserved).
         /// </summary>
-        static bool DisableVstoAddinRegistry()
+        static bool RemoveVstoAddinRegistrations()
         {
             bool removed = false;
 
